@@ -247,6 +247,7 @@ namespace USB_Reconfiguration_Tool
 
                 if (EEDataToWrite.SerialNumber!="00000001"){
                     AddInfoToLog(string.Format(" <{0}> Serial Nummer Invalid !!", DateTime.Now.ToLongTimeString()));
+                    FTDIcontroller.Close();
                     return;
                 }
 
@@ -262,6 +263,7 @@ namespace USB_Reconfiguration_Tool
             {
                 AddInfoToLog(" Failed process write EEPROM (" + FTStatus.ToString() + ")");
                 SetProgressBarIndeterminate(false);
+                FTDIcontroller.Close();
                 return;
             }
 
@@ -321,13 +323,13 @@ namespace USB_Reconfiguration_Tool
                 AddInfoToLog(string.Format(" <{0}> The device will be re-enumerated...", DateTime.Now.ToLongTimeString()));
 
                 FTStatus = FTDIcontroller.CyclePort();
+                ReconnectTimer.Start();
 
                 do
                 {
                     FTStatus = FTDIcontroller.OpenByLocation(FTDIDeviceList[0].LocId);
                     System.Threading.Thread.Sleep(700);
-                    ReconnectTimer.Start();
-                } while (FTStatus != FTDI.FT_STATUS.FT_OK);
+                } while (FTStatus != FTDI.FT_STATUS.FT_OK && ReconnectTimer.Enabled);
 
                 FTDIcontroller.Close();
                 Console.WriteLine("Close device port");
