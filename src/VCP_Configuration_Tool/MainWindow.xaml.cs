@@ -195,12 +195,10 @@ namespace USB_Reconfiguration_Tool
                 bool IdentifyForChanged;
 
                 //Analize Configuration to Write, Compare with Original Value
-                IdentifyForChanged = (myEEData.ProductID != NewPID) ? true :
-                                     (myEEData.RIsD2XX != false) ? true :
-                                     (myEEData.InvertDTR != false) ? true :
-                                     (myEEData.InvertRTS != false)
-                                                       ? true
-                                                       : false;
+                IdentifyForChanged = myEEData.ProductID != NewPID ||
+                                     myEEData.RIsD2XX ||
+                                     myEEData.InvertDTR ||
+                                     myEEData.InvertRTS;
 
                 if (IdentifyForChanged)
                 {
