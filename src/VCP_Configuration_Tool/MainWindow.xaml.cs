@@ -228,8 +228,6 @@ namespace USB_Reconfiguration_Tool
         //Write EEPROM in device
         private void WriteFTEEPROM_ProductID(UInt16 _ProductId, ushort _Idx)
         {
-            EEDataToWrite = new FTDI.FT232R_EEPROM_STRUCTURE();
-
             //Prepare struct to write
             EEDataToWrite = GetPreviousValue(myEEData);
             EEDataToWrite.ProductID = _ProductId;
